@@ -20,6 +20,21 @@ public class AppSettings
     public string LastSelectedSceneId { get; set; } = string.Empty;
 }
 
+public class LaunchScene
+{
+    public string Id { get; set; } = string.Empty;
+
+    public string Name { get; set; } = string.Empty;
+
+    public string Description { get; set; } = string.Empty;
+
+    public List<LaunchItem> Items { get; set; } = new();
+
+    public string CreatedAt { get; set; } = string.Empty;
+
+    public string UpdatedAt { get; set; } = string.Empty;
+}
+
 public class LaunchItem
 {
     public string Id { get; set; } = string.Empty;
