@@ -72,9 +72,9 @@ public class LaunchService
 
         try
         {
-            // An unrecognized type maps to null here, which is reported as an unsupported type
-            // rather than a missing path.
-            Process? process = itemType switch
+            // An unrecognized type starts nothing and is reported below as an unsupported type
+            // rather than a missing path. The started process is only a handle, so it is disposed.
+            using Process? process = itemType switch
             {
                 "app" => LaunchApp(item, targetPath),
                 "folder" => LaunchFolder(targetPath),
@@ -86,9 +86,9 @@ public class LaunchService
                 _ => null
             };
 
-            // For url and file, Process.Start can return null when the shell hands the target to
-            // an existing process, which is then reported as unsupported type.
-            return process is null
+            // Process.Start throws when it fails; it returns null when the shell hands the target
+            // to an existing process, which is still a success for a known type.
+            return string.IsNullOrEmpty(itemType)
                 ? "不支持的启动类型：" + GetFirstValue(item.ItemType, item.Type)
                 : null;
         }

@@ -57,7 +57,8 @@ public class LaunchServiceTests
             [
                 new LaunchItem { Name = "Blank", ItemType = "url", Path = "  ", Enabled = true, Sort = 3 },
                 new LaunchItem { Name = "Folder", ItemType = "folder", Path = missingFolder, Enabled = true, Sort = 2 },
-                new LaunchItem { Name = "App", ItemType = "app", Path = missingApp, Enabled = true, Sort = 1 }
+                new LaunchItem { Name = "App", ItemType = "app", Path = missingApp, Enabled = true, Sort = 1 },
+                new LaunchItem { Name = "Printer", ItemType = "printer", Path = "lp0", Enabled = true, Sort = 4 }
             ]
         };
 
@@ -65,7 +66,7 @@ public class LaunchServiceTests
 
         Assert.Equal(0, result.SuccessCount);
         Assert.Equal(
-            new[] { ("App", "应用不存在：" + missingApp), ("Folder", "文件夹不存在：" + missingFolder), ("Blank", "路径/地址不能为空。") },
+            new[] { ("App", "应用不存在：" + missingApp), ("Folder", "文件夹不存在：" + missingFolder), ("Blank", "路径/地址不能为空。"), ("Printer", "不支持的启动类型：printer") },
             result.Failures.Select(failure => (failure.ItemName, failure.ErrorMessage)));
 
         var stopped = await _service.LaunchSceneAsync(scene, new AppSettings { ContinueWhenFailed = false });
