@@ -155,7 +155,8 @@ public partial class LaunchItemDiscoveryService
                 catch (Exception exception) when (
                     exception is InvalidOperationException or
                     COMException or
-                    UnauthorizedAccessException)
+                    UnauthorizedAccessException or
+                    System.Reflection.TargetInvocationException)
                 {
                     AddWarning(result.Warnings, $"AppsFolder item skipped: {exception.Message}");
                 }
@@ -168,7 +169,8 @@ public partial class LaunchItemDiscoveryService
         catch (Exception exception) when (
             exception is InvalidOperationException or
             COMException or
-            UnauthorizedAccessException)
+            UnauthorizedAccessException or
+            System.Reflection.TargetInvocationException)
         {
             AddWarning(result.Warnings, $"AppsFolder scan failed: {exception.Message}");
         }

@@ -225,7 +225,8 @@ public partial class LaunchItemDiscoveryService
             exception is IOException or
             UnauthorizedAccessException or
             InvalidOperationException or
-            COMException)
+            COMException or
+            System.Reflection.TargetInvocationException)
         {
             warning = $"解析失败：{Path.GetFileName(path)}，{exception.Message}";
             return null;
