@@ -22,6 +22,7 @@ namespace OneClickWork
         private readonly string? _initialSceneId;
         private AppConfig _config = null!;
         private LaunchScene? _currentScene;
+        private bool _isLaunching;
 
         public MainWindow()
             : this(null)
@@ -152,7 +153,7 @@ namespace OneClickWork
             CurrentSceneNameTextBlock.Text = scene.Name;
             EditSceneButton.IsEnabled = true;
             AddLaunchItemButton.IsEnabled = true;
-            StartSceneButton.IsEnabled = true;
+            StartSceneButton.IsEnabled = !_isLaunching;
             CreateShortcutButton.IsEnabled = true;
             var launchItems = scene.Items ?? new List<LaunchItem>();
             var displayItems = launchItems
@@ -479,6 +480,7 @@ namespace OneClickWork
             var originalContent = StartSceneButton.Content;
             StartSceneButton.Content = "启动中...";
             StartSceneButton.IsEnabled = false;
+            _isLaunching = true;
             try
             {
                 var result = await _launchService.LaunchSceneAsync(_currentScene, GetSettings());
@@ -486,6 +488,7 @@ namespace OneClickWork
             }
             finally
             {
+                _isLaunching = false;
                 StartSceneButton.Content = originalContent;
                 // Re-enables only if a scene is still current. _currentScene is re-read after the
                 // await, so it reflects any change made while the launch was running.
