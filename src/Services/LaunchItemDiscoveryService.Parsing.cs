@@ -41,27 +41,27 @@ public partial class LaunchItemDiscoveryService
     /// </summary>
     private static ShortcutInfo ReadShortcut(string shortcutPath)
     {
-        object? shellType = null;
+        object? shell = null;
         object? shortcut = null;
         try
         {
-            var wscriptType = Type.GetTypeFromProgID("WScript.Shell");
-            if (wscriptType is null)
+            var shellType = Type.GetTypeFromProgID("WScript.Shell");
+            if (shellType is null)
             {
                 throw new InvalidOperationException("WScript.Shell 不可用。");
             }
 
-            shellType = Activator.CreateInstance(wscriptType);
-            if (shellType is null)
+            shell = Activator.CreateInstance(shellType);
+            if (shell is null)
             {
                 throw new InvalidOperationException("WScript.Shell 初始化失败。");
             }
 
-            shortcut = shellType.GetType().InvokeMember(
+            shortcut = shell.GetType().InvokeMember(
                 "CreateShortcut",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.InvokeMethod,
                 null,
-                shellType,
+                shell,
                 new object[] { shortcutPath });
 
             // Each property may come back null; it then becomes an empty string.
@@ -90,7 +90,7 @@ public partial class LaunchItemDiscoveryService
         finally
         {
             ReleaseComObject(shortcut);
-            ReleaseComObject(shellType);
+            ReleaseComObject(shell);
         }
     }
 
