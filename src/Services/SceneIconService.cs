@@ -53,8 +53,8 @@ public class SceneIconService
     public string GetSceneIconFileName(string sceneId)
     {
         var mappings = LoadMappings();
-        return mappings.TryGetValue(sceneId, out var relativePath) && !string.IsNullOrWhiteSpace(relativePath)
-            ? relativePath
+        return mappings.TryGetValue(sceneId, out var iconFileName) && !string.IsNullOrWhiteSpace(iconFileName)
+            ? iconFileName
             : GetDefaultIconFileName();
     }
 
