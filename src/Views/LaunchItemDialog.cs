@@ -436,11 +436,6 @@ public partial class LaunchItemDialog : Window
         UpdatePanelState();
     }
 
-    private void ApplyCommonPath(string itemType, string selectedPath)
-    {
-        ApplyCommonPaths(itemType, new[] { selectedPath });
-    }
-
     private void ApplyCommonPaths(string itemType, IEnumerable<string> selectedPaths)
     {
         // Paths are trimmed, blanks dropped and duplicates removed ignoring case, so selecting
@@ -655,18 +650,17 @@ public partial class LaunchItemDialog : Window
 
     private void ApplyDroppedPaths(IEnumerable<string> droppedPaths)
     {
-        var paths = droppedPaths.ToList();
         var itemType = GetSelectedItemType();
-        var acceptedPaths = paths
+        var acceptedPaths = droppedPaths
             .Where(path => IsAcceptedDroppedPath(itemType, path))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-            if (acceptedPaths.Count == 0)
-            {
-                ShowWarning("拖拽内容和当前类型不匹配。");
-                return;
-            }
+        if (acceptedPaths.Count == 0)
+        {
+            ShowWarning("拖拽内容和当前类型不匹配。");
+            return;
+        }
 
         if (itemType == AppItemType)
         {
@@ -785,14 +779,13 @@ public partial class LaunchItemDialog : Window
                 resultPath,
                 GetIconCacheDirectory());
             var name = shouldUseAutoName ? autoResult.Name : typedName;
-            var iconPath = autoResult.IconPath;
             var resultItem = BuildLaunchItemFromValues(
                 itemType,
                 name,
                 resultPath,
                 delaySeconds,
                 enabled,
-                iconPath,
+                autoResult.IconPath,
                 useCurrentState: paths.Count == 1);
             // One invalid path aborts the whole save after its warning, so a batch is either saved
             // whole or not at all.
@@ -813,7 +806,7 @@ public partial class LaunchItemDialog : Window
         string path,
         int delaySeconds,
         bool enabled,
-        string? iconPath,
+        string iconPath,
         bool useCurrentState)
     {
         if (itemType == UrlItemType)
