@@ -83,7 +83,7 @@ public partial class App : Application
 
         // A scene whose items are all disabled is treated the same as an empty one, so nothing is
         // launched and the user is told why.
-        if ((scene.Items == null || scene.Items.Count == 0) || scene.Items.All(item => !item.Enabled))
+        if (scene.Items == null || scene.Items.Count == 0 || scene.Items.All(item => !item.Enabled))
         {
             ShowMessage(mainWindow, "当前场景没有可启动项", "提示", MessageBoxImage.Information);
             return;
@@ -131,7 +131,7 @@ public partial class App : Application
                 return;
             }
 
-            if ((scene.Items == null || scene.Items.Count == 0) || scene.Items.All(item => !item.Enabled))
+            if (scene.Items == null || scene.Items.Count == 0 || scene.Items.All(item => !item.Enabled))
             {
                 WriteLaunchLog($"当前场景没有可启动项：{scene.Name} ({scene.Id})");
                 return;
