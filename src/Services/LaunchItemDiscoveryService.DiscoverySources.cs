@@ -336,7 +336,7 @@ public partial class LaunchItemDiscoveryService
     /// </summary>
     private static bool HasBlockedNamePart(string name)
     {
-        return AppsFolderBlockedNameParts.Any(part => name.Contains(part, StringComparison.CurrentCultureIgnoreCase));
+        return BlockedNameParts.Any(part => name.Contains(part, StringComparison.CurrentCultureIgnoreCase));
     }
 
     /// <summary>
@@ -372,7 +372,7 @@ public partial class LaunchItemDiscoveryService
         var fileName = Path.GetFileNameWithoutExtension(path);
         // Name parts use current-culture matching; the short setup/uninstall list uses ordinal
         // matching.
-        return AppsFolderBlockedNameParts.Any(part => fileName.Contains(part, StringComparison.CurrentCultureIgnoreCase)) ||
+        return BlockedNameParts.Any(part => fileName.Contains(part, StringComparison.CurrentCultureIgnoreCase)) ||
                BlockedExecutableFileNameParts.Any(part => fileName.Contains(part, StringComparison.OrdinalIgnoreCase));
     }
 

@@ -23,7 +23,7 @@ public partial class LaunchItemDiscoveryService
     /// Matched as substrings with current-culture ignore-case, against display names and also
     /// against executable file names.
     /// </summary>
-    private static readonly string[] AppsFolderBlockedNameParts =
+    private static readonly string[] BlockedNameParts =
     {
         "uninstall", "uninst", "documentation", "manual", "faq", "website", "release notes", "docs", "help",
         "卸载", "取消关联", "文档", "手册", "帮助", "官网", "官方网站", "反馈", "教程", "入门", "设置向导",
